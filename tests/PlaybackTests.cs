@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using LOLReplay;
+using LOLReplay.Utils;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public class PlaybackTests
+    {
+        // Writes a replay of (time, type, text) records; length is the stream's length as written in the header.
+        internal static string WriteReplay(object[][] records, long length = -1)
+        {
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter body = new BinaryWriter(stream);
+            foreach (object[] r in records)
+            {
+                byte[] data = Encoding.ASCII.GetBytes((string)r[2]);
+                body.Write((float)r[0]);
+                body.Write((byte)r[1]);
+                body.Write(data.Length);
+                body.Write(data);
+            }
+            string path = Path.GetTempFileName();
+            using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write("1.0.0.126");
+                writer.Write(length < 0 ? stream.Length : length);
+                writer.Write(stream.ToArray());
+            }
+            return path;
+        }
+
+        // Starts a PacketSender on the replay, as Program.Main does, and connects a game client to it.
+        internal static UdpClient StartPlayback(string path)
+        {
+            Program.replayFile = new ReplayFile(path);
+            Program.lolProc = System.Diagnostics.Process.GetCurrentProcess();
+            PacketServer.CleanUp();
+            PacketServer.Skipping = false;
+            int port;
+            using (UdpClient free = new UdpClient(0))
+            {
+                port = ((IPEndPoint)free.Client.LocalEndPoint).Port;
+            }
+            Assert.True(PacketSender.Init("127.0.0.1", port, Program.replayFile.GetStream()));
+
+            UdpClient client = new UdpClient(0);
+            client.Client.ReceiveTimeout = 5000;
+            bool connected = false;
+            new Thread(() =>
+            {
+                while (!connected)
+                {
+                    client.Send(new byte[] { 1 }, 1, "127.0.0.1", port);
+                    Thread.Sleep(50);
+                }
+            }).Start();
+            PacketServer.WaitForResponse();
+            connected = true;
+            return client;
+        }
+
+        internal static string Receive(UdpClient client)
+        {
+            IPEndPoint from = null;
+            return Encoding.ASCII.GetString(client.Receive(ref from));
+        }
+
+        [Fact]
+        public void PlaysTheServersPacketsInOrder()
+        {
+            string path = WriteReplay(new[]
+            {
+                new object[] { 0f, (byte)1, "first" },
+                new object[] { 100f, (byte)2, "client" },
+                new object[] { 300f, (byte)1, "second" },
+                new object[] { 700f, (byte)1, "third" },
+                new object[] { 800f, (byte)3, "other" },
+            });
+            UdpClient client = StartPlayback(path);
+            Assert.Equal(100126, Program.replayFile.GameVersionInt);
+            Assert.Equal(800f, Program.replayFile.maxTime);
+
+            List<string> received = new List<string>();
+            DateTime start = DateTime.UtcNow;
+            while (received.Count < 3)
+            {
+                PacketServer.Update();
+                while (client.Available > 0)
+                {
+                    received.Add(Receive(client));
+                }
+            }
+            Assert.Equal(new[] { "first", "second", "third" }, received);
+            // Paced by the recorded times, at 0.85 of them while loading.
+            Assert.True((DateTime.UtcNow - start).TotalMilliseconds >= 0.85 * 700 - 50);
+            PacketServer.CleanUp();
+        }
+
+        [Fact]
+        public void CorruptReplayHasNoStream()
+        {
+            string path = WriteReplay(new[] { new object[] { 0f, (byte)1, "data" } }, 1000);
+            Assert.Null(new ReplayFile(path).GetStream());
+            Assert.Null(new ReplayFile(path + ".missing").GetStream());
+        }
+    }
+}
