@@ -107,7 +107,7 @@ namespace LOLReplay
                             if (packet_id >= 256)
                             {
                                 int sub_id = packet_id / 256;
-                                int data_length = packet_id - sub_id;
+                                int data_length = packet_id - sub_id * 256;
                                 data = new byte[data_length];
                                 s.Receive(data, data_length, SocketFlags.None);
 

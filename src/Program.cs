@@ -24,6 +24,7 @@ namespace LOLReplay
             {
                 return;
             }
+            DLLServer.callback = OnCommand;
             Utils.WinUtils.RunThread(DLLServer.MainLoop);
             try
             {
@@ -32,6 +33,13 @@ namespace LOLReplay
                 while (!lolProc.HasExited)
                 {
                     PacketServer.Update();
+                    if (PacketServer.SkippedTime > 0 && PacketServer.CurrentTime >= PacketServer.TargetTime)
+                    {
+                        DLLServer.Send(new DLLServer.PktAdjustTime(PacketServer.SkippedTime));
+                        PacketServer.SkippedTime = 0;
+                        DLLServer.Send(DLLServer.SET_SPEED_NORMAL);
+                    }
+                    DLLServer.Send(new DLLServer.PktSetMaxTime(replayFile.maxTime, (float)PacketServer.CurrentTime, (float)PacketServer.TargetTime));
                 }
             }
             catch (Exception e)
@@ -40,6 +48,23 @@ namespace LOLReplay
             }
             replay_over = true;
             PacketServer.CleanUp();
+        }
+
+        // A command from the DLL in the game client: 1 sets the game speed, 2 skips ahead (seconds), 3 turns quick-skip on or off.
+        public static void OnCommand(int command, byte[] data)
+        {
+            if (command == 1)
+            {
+                PacketServer.SetGameSpeed(BitConverter.ToSingle(data, 0));
+            }
+            else if (command == 2)
+            {
+                PacketServer.Skip(BitConverter.ToSingle(data, 0));
+            }
+            else if (command == 3)
+            {
+                PacketServer.Skipping = data[0] != 0;
+            }
         }
     }
 }

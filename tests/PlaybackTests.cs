@@ -112,5 +112,70 @@ namespace Tests
             Assert.Null(new ReplayFile(path).GetStream());
             Assert.Null(new ReplayFile(path + ".missing").GetStream());
         }
+
+        [Fact]
+        public void SkipSendsThePacketsBeforeTheTargetAtOnce()
+        {
+            StartPlayback(WriteReplay(new[]
+            {
+                new object[] { 0f, (byte)1, "a" },
+                new object[] { 1000f, (byte)1, "b" },
+                new object[] { 2000f, (byte)1, "c" },
+                new object[] { 3000f, (byte)1, "d" },
+            })).Close();
+            PacketServer.Skip(2);
+            DateTime start = DateTime.UtcNow;
+            for (int i = 0; i < 3; i++)
+            {
+                PacketServer.Update();
+            }
+            Assert.True((DateTime.UtcNow - start).TotalMilliseconds < 1000);
+            Assert.Equal(2000u, PacketServer.SkippedTime);
+
+            PacketServer.Skip(100);
+            Assert.Equal(PacketServer.CurrentTime + 30 * 1000, PacketServer.TargetTime);
+            PacketServer.CleanUp();
+        }
+
+        [Fact]
+        public void DllCommandsReachThePacketServer()
+        {
+            StartPlayback(WriteReplay(new[] { new object[] { 0f, (byte)1, "a" } })).Close();
+            DLLServer.callback = Program.OnCommand;
+            WinUtils.RunThread(DLLServer.MainLoop);
+            TcpClient dll = new TcpClient();
+            while (!dll.Connected)
+            {
+                try
+                {
+                    dll.Connect(DLLServer.IP, 5552);
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            BinaryWriter writer = new BinaryWriter(dll.GetStream());
+            writer.Write(2 * 256 + 4);
+            writer.Write(3f);
+            writer.Write(3 * 256 + 1);
+            writer.Write((byte)1);
+            for (int i = 0; i < 100 && !PacketServer.Skipping; i++)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.True(PacketServer.Skipping);
+            Assert.Equal(3000, PacketServer.TargetTime);
+
+            DLLServer.Send(new DLLServer.PktSetMaxTime(4, 1, 2));
+            BinaryReader reader = new BinaryReader(dll.GetStream());
+            Assert.Equal(8, reader.ReadByte());
+            Assert.Equal(new[] { 4f, 1f, 2f }, new[] { reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle() });
+
+            PacketServer.Skipping = false;
+            Program.replay_over = true;
+            dll.Close();
+            PacketServer.CleanUp();
+        }
     }
 }
