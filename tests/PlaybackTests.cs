@@ -55,23 +55,19 @@ namespace Tests
             UdpClient client = new UdpClient(0);
             client.Client.ReceiveTimeout = 5000;
             bool connected = false;
-            new Thread(() =>
+            Thread connect = new Thread(() =>
             {
                 while (!connected)
                 {
                     client.Send(new byte[] { 1 }, 1, "127.0.0.1", port);
                     Thread.Sleep(50);
                 }
-            }).Start();
+            });
+            connect.Start();
             PacketServer.WaitForResponse();
             connected = true;
+            connect.Join();
             return client;
-        }
-
-        internal static string Receive(UdpClient client)
-        {
-            IPEndPoint from = null;
-            return Encoding.ASCII.GetString(client.Receive(ref from));
         }
 
         [Fact]
@@ -91,12 +87,13 @@ namespace Tests
 
             List<string> received = new List<string>();
             DateTime start = DateTime.UtcNow;
-            while (received.Count < 3)
+            while (received.Count < 3 && (DateTime.UtcNow - start).TotalSeconds < 10)
             {
                 PacketServer.Update();
+                IPEndPoint from = null;
                 while (client.Available > 0)
                 {
-                    received.Add(Receive(client));
+                    received.Add(Encoding.ASCII.GetString(client.Receive(ref from)));
                 }
             }
             Assert.Equal(new[] { "first", "second", "third" }, received);
