@@ -53,7 +53,6 @@ namespace Tests
             Assert.True(PacketSender.Init("127.0.0.1", port, Program.replayFile.GetStream()));
 
             UdpClient client = new UdpClient(0);
-            client.Client.ReceiveTimeout = 5000;
             bool connected = false;
             Thread connect = new Thread(() =>
             {
