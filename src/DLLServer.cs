@@ -368,17 +368,21 @@ namespace LOLReplay
         public Utils.Packet ReadPacket()
         {
             System.IO.BinaryReader reader = replayFile;
-            Utils.Packet packet = new Utils.Packet(reader, false);
+            // BufferPackets and SendPackets both read: one packet at a time, added in the order read.
+            lock (reader)
+            {
+                Utils.Packet packet = new Utils.Packet(reader, false);
 
-            while (packet.type!=1)
-            {
-                packet = new Utils.Packet(reader, false);
+                while (packet.type!=1)
+                {
+                    packet = new Utils.Packet(reader, false);
+                }
+                lock (packetBuffer)
+                {
+                    packetBuffer.Add(packet);
+                }
+                return packet;
             }
-            lock (packetBuffer)
-            {
-                packetBuffer.Add(packet);
-            }
-            return packet;
         }
 
         /// <summary>

@@ -84,9 +84,30 @@ namespace Tests
             Assert.Equal(100126, Program.replayFile.GameVersionInt);
             Assert.Equal(800f, Program.replayFile.maxTime);
 
+            DateTime start = DateTime.UtcNow;
+            Assert.Equal(new[] { "first", "second", "third" }, Receive(client, 3));
+            // Paced by the recorded times, at 0.85 of them while loading.
+            Assert.True((DateTime.UtcNow - start).TotalMilliseconds >= 0.85 * 700 - 50);
+            PacketServer.CleanUp();
+
+            // Many packets at once: SendPackets reads the replay when the buffer is empty, while BufferPackets reads it too.
+            List<object[]> records = new List<object[]>();
+            List<string> expected = new List<string>();
+            for (int i = 0; i < 3000; i++)
+            {
+                records.Add(new object[] { 0f, (byte)1, "p" + i });
+                expected.Add("p" + i);
+            }
+            Assert.Equal(expected, Receive(StartPlayback(WriteReplay(records.ToArray())), 3000));
+            PacketServer.CleanUp();
+        }
+
+        // Plays the replay until the client has received count packets, or for 10 s.
+        static List<string> Receive(UdpClient client, int count)
+        {
             List<string> received = new List<string>();
             DateTime start = DateTime.UtcNow;
-            while (received.Count < 3 && (DateTime.UtcNow - start).TotalSeconds < 10)
+            while (received.Count < count && (DateTime.UtcNow - start).TotalSeconds < 10)
             {
                 PacketServer.Update();
                 IPEndPoint from = null;
@@ -95,10 +116,7 @@ namespace Tests
                     received.Add(Encoding.ASCII.GetString(client.Receive(ref from)));
                 }
             }
-            Assert.Equal(new[] { "first", "second", "third" }, received);
-            // Paced by the recorded times, at 0.85 of them while loading.
-            Assert.True((DateTime.UtcNow - start).TotalMilliseconds >= 0.85 * 700 - 50);
-            PacketServer.CleanUp();
+            return received;
         }
 
         [Fact]
