@@ -169,11 +169,13 @@ namespace Tests
                     Thread.Sleep(50);
                 }
             }
-            BinaryWriter writer = new BinaryWriter(dll.GetStream());
+            // Both commands go out in one write.
+            BinaryWriter writer = new BinaryWriter(new BufferedStream(dll.GetStream()));
             writer.Write(2 * 256 + 4);
             writer.Write(3f);
             writer.Write(3 * 256 + 1);
             writer.Write((byte)1);
+            writer.Flush();
             for (int i = 0; i < 100 && !PacketServer.Skipping; i++)
             {
                 Thread.Sleep(50);
