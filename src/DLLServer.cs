@@ -81,6 +81,17 @@ namespace LOLReplay
             }
         }
 
+        // Receives length bytes, which may come in more than one segment, unless the connection ends first.
+        private static int Receive(byte[] bytes, int length)
+        {
+            int received = 0;
+            for (int i = 1; received < length && i > 0; received += i)
+            {
+                i = s.Receive(bytes, received, length - received, SocketFlags.None);
+            }
+            return received;
+        }
+
         public static void MainLoop()
         {
             try
@@ -91,6 +102,7 @@ namespace LOLReplay
                 listener.Start();
 
                 s = listener.AcceptSocket();
+                listener.Stop();
                 Utils.Logger.Log("DLLServer::AcceptSocket");
 
                 while (s.Connected && !Program.replay_over)
@@ -99,7 +111,7 @@ namespace LOLReplay
                     {
                         byte[] bytes = new byte[100];
 
-                        int i = s.Receive(bytes, 4, SocketFlags.None);
+                        int i = Receive(bytes, 4);
                         if (i == 4)
                         {
                             int packet_id = BitConverter.ToInt32(bytes, 0);
@@ -109,7 +121,7 @@ namespace LOLReplay
                                 int sub_id = packet_id / 256;
                                 int data_length = packet_id - sub_id * 256;
                                 data = new byte[data_length];
-                                s.Receive(data, data_length, SocketFlags.None);
+                                Receive(data, data_length);
 
                                 packet_id = sub_id;
                             }
@@ -124,6 +136,7 @@ namespace LOLReplay
                         Utils.Logger.Log("DLLServer::Receive Error");
                     }
                 }
+                s.Close();
             } catch(Exception e2)
             {
                 Utils.Logger.Log(e2.ToString());
@@ -324,9 +337,12 @@ namespace LOLReplay
                 }
                 try
                 {
-                    port++;
-                    udp = new UdpClient(port);
-                    groupEP = new IPEndPoint(IPAddress.Parse(ip), port);
+                    if (groupEP == null)
+                    {
+                        port++;
+                        udp = new UdpClient(port);
+                        groupEP = new IPEndPoint(IPAddress.Parse(ip), port);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -397,6 +413,7 @@ namespace LOLReplay
                 {
                     double t1 = Math.Max(currentTime, targetTime);
                     bool buffer = false;
+                    bool full = false;
 
                     lock (packetBuffer)
                     {
@@ -406,12 +423,16 @@ namespace LOLReplay
                             buffer = true;
                         } else if (gameSpeedModifier <= 1.1)
                         {
-                            System.Threading.Thread.Sleep(20);
+                            full = true;
                         }
                     }
                     if (buffer)
                     {
                         ReadPacket();
+                    } else if (full)
+                    {
+                        // Out of the lock, so that SendPackets is not held up.
+                        System.Threading.Thread.Sleep(20);
                     }
                     System.Threading.Thread.Sleep(1);
                 }
