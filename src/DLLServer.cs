@@ -259,24 +259,23 @@ namespace LOLReplay
             gameSpeedModifier = speed;
         }
 
-        public static void Skip(float speed)
+        public static void Skip(float seconds)
         {
-            server._Skip(speed);
+            server._Skip(seconds);
         }
 
-        public virtual void _Skip(float amt)
+        public virtual void _Skip(float seconds)
         {
-            float speed = amt;
             if (targetTime < currentTime)
             {
                 targetTime = currentTime;
             }
-            targetTime += speed * 1000;
+            targetTime += seconds * 1000;
             if (targetTime > currentTime + 30 * 1000)
             {
                 targetTime = currentTime + 30 * 1000;
             }
-            Utils.Logger.Log("Skip " + speed);
+            Utils.Logger.Log("Skip " + seconds);
         }
 
         public virtual void WaitForPacket()
