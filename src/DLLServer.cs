@@ -382,15 +382,14 @@ namespace LOLReplay
         
         public Utils.Packet ReadPacket()
         {
-            System.IO.BinaryReader reader = replayFile;
             // BufferPackets and SendPackets both read: one packet at a time, added in the order read.
-            lock (reader)
+            lock (replayFile)
             {
-                Utils.Packet packet = new Utils.Packet(reader, false);
+                Utils.Packet packet = new Utils.Packet(replayFile, false);
 
                 while (packet.type!=1)
                 {
-                    packet = new Utils.Packet(reader, false);
+                    packet = new Utils.Packet(replayFile, false);
                 }
                 lock (packetBuffer)
                 {
