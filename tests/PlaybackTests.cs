@@ -50,7 +50,7 @@ namespace Tests
             {
                 port = ((IPEndPoint)free.Client.LocalEndPoint).Port;
             }
-            Assert.True(PacketSender.Init("127.0.0.1", port, Program.replayFile.GetStream()));
+            Assert.True(PacketSender.Init(DLLServer.IP, port, Program.replayFile.GetStream()));
 
             UdpClient client = new UdpClient(0);
             bool connected = false;
@@ -58,7 +58,7 @@ namespace Tests
             {
                 while (!connected)
                 {
-                    client.Send(new byte[] { 1 }, 1, "127.0.0.1", port);
+                    client.Send(new byte[] { 1 }, 1, DLLServer.IP, port);
                     Thread.Sleep(50);
                 }
             });
