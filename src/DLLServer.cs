@@ -411,7 +411,6 @@ namespace LOLReplay
                 {
                     double t1 = Math.Max(currentTime, targetTime);
                     bool buffer = false;
-                    bool full = false;
 
                     lock (packetBuffer)
                     {
@@ -419,15 +418,12 @@ namespace LOLReplay
                         if (packetBuffer.Count == 0 || packetBuffer[packetBuffer.Count - 1].time < t1 + 15 * 1000)
                         {
                             buffer = true;
-                        } else if (gameSpeedModifier <= 1.1)
-                        {
-                            full = true;
                         }
                     }
                     if (buffer)
                     {
                         ReadPacket();
-                    } else if (full)
+                    } else if (gameSpeedModifier <= 1.1)
                     {
                         // Out of the lock, so that SendPackets is not held up.
                         System.Threading.Thread.Sleep(20);
